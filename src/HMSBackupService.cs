@@ -115,7 +115,7 @@ namespace HMSBackup
                 }
 
                 // Читаем настройки.
-                string path = SettingsFile + FILE_NAME;
+                string path = System.IO.Path.Combine(SettingsFile, FILE_NAME);
 
                 DataSet dsSettings = new DataSet();
                 // ReadXml turns each repeated element into a row, and every table it creates is

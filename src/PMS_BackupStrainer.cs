@@ -67,7 +67,7 @@ namespace HMSBackup
 						if (v_Dates[i].Month == v_Dates[j].Month && v_Dates[i].Year == v_Dates[j].Year)
 						{
 							// Оставляем более ранний файл
-							if (v_Dates[j] < v_Dates[i])
+							if (v_Dates[j] < v_Dates[tempind])
 							{
 								// A new earlier candidate in the same month replaces the current
 								// one, which is then marked for deletion.

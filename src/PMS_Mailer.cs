@@ -23,9 +23,9 @@ namespace HMSBackup
                     v_Text);
                 var v_Message = new MailMessage() { Subject = "Ошибка при создании бэкапа базы", Body = v_Body, };
                 v_Message.To.Add(v_To);
-                // The SMTP host and sender are not set here, so they must come from the
-                // application's configuration file.
-                var v_Client = new SmtpClient { UseDefaultCredentials = true };
+                // The SMTP host, sender and credentials (defaultCredentials) are not set here, so
+                // they must come from the application's configuration file.
+                var v_Client = new SmtpClient();
                 v_Client.Send(v_Message);
             }
             catch (Exception e)
