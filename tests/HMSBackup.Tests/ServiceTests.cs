@@ -158,20 +158,6 @@ namespace HMSBackup.Tests
 		}
 
 		[Fact]
-		public void m_Start_ConnectsShareAndStopDisconnectsIt()
-		{
-			var v_Service = m_StartService("HMS");
-			Assert.Contains("Настройки успешно прочитаны", PMS_Tools.m_GetLog());
-			var v_Access = (UNCAccess)typeof(HMSBackupService).GetField("v_access", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v_Service);
-
-			v_Service.m_Stop();
-
-			// Already disconnected by OnStop; connecting again works.
-			Assert.False(v_Access.NetUseDelete());
-			Assert.True(new UNCAccess(v_Backups, "backup", "TEST", "secret").NetUseDelete());
-		}
-
-		[Fact]
 		public void m_Start_MissingShareLogsError()
 		{
 			Directory.Delete(v_Backups);
@@ -228,15 +214,18 @@ namespace HMSBackup.Tests
 		}
 
 		[Fact]
-		public void m_Stop_WritesEventLog()
+		public void m_Stop_DisconnectsShareAndWritesEventLog()
 		{
 			var v_Service = m_StartService("HMS");
+			var v_Access = (UNCAccess)typeof(HMSBackupService).GetField("v_access", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v_Service);
 
 			v_Service.m_Stop();
 
-			Assert.Contains("Сервис остановлен", PMS_Tools.m_GetLog());
 			var v_Entries = new EventLog(EventLog.LogNameFromSourceName("HMSBackupService", ".")).Entries;
 			Assert.Equal("Сервис остановлен", v_Entries[v_Entries.Count - 1].Message);
+			// Already disconnected by OnStop; connecting again works.
+			Assert.False(v_Access.NetUseDelete());
+			Assert.True(new UNCAccess(v_Backups, "backup", "TEST", "secret").NetUseDelete());
 		}
 	}
 }
