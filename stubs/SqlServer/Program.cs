@@ -227,6 +227,14 @@ namespace SqlServer
 			return "[" + v_Name.Replace("]", "]]") + "]";
 		}
 
+		/// <summary>
+		/// "[schema].[table]", as QUOTENAME builds it in PMS_SqlWork's queries.
+		/// </summary>
+		static string m_TableName(XElement v_Table)
+		{
+			return m_QuoteName((string)v_Table.Attribute("Schema")) + "." + m_QuoteName((string)v_Table.Attribute("Name"));
+		}
+
 		static XElement m_Database(string v_Name, int v_Number)
 		{
 			var v_Database = v_Data.Root.Elements("Database").FirstOrDefault(d => (string)d.Attribute("Name") == v_Name);
@@ -263,7 +271,7 @@ namespace SqlServer
 			{
 				var v_Rows = new List<string[]> { new[] { "TableName" } };
 				v_Rows.AddRange(m_Database(m_Name(v_Match.Groups[1]), 208).Elements("Table").Select(t =>
-					new[] { m_QuoteName((string)t.Attribute("Schema")) + "." + m_QuoteName((string)t.Attribute("Name")) }));
+					new[] { m_TableName(t) }));
 				return v_Rows;
 			}
 			if ((v_Match = Regex.Match(v_Sql, @"^Use " + NAME + @";\s*SELECT .*\sFROM sys\.dm_db_index_physical_stats\(", RegexOptions.Singleline)).Success)
@@ -271,8 +279,7 @@ namespace SqlServer
 				var v_Rows = new List<string[]> { new[] { "TableName", "IndexName", "avg_fragmentation_in_percent" } };
 				foreach (var v_Table in m_Database(m_Name(v_Match.Groups[1]), 911).Elements("Table"))
 					v_Rows.AddRange(v_Table.Elements("Index").Where(i => (double)i.Attribute("Fragmentation") > 1).Select(i => new[] {
-						m_QuoteName((string)v_Table.Attribute("Schema")) + "." + m_QuoteName((string)v_Table.Attribute("Name")),
-						(string)i.Attribute("Name"), (string)i.Attribute("Fragmentation") }));
+						m_TableName(v_Table), (string)i.Attribute("Name"), (string)i.Attribute("Fragmentation") }));
 				return v_Rows;
 			}
 			if ((v_Match = Regex.Match(v_Sql, "^UPDATE STATISTICS " + NAME + @"\." + NAME + @"\." + NAME + " WITH FULLSCAN$")).Success)

@@ -42,6 +42,7 @@ namespace HMSBackup.Tests
 		public void m_Strainer_KeepsRecentAndEarliestOldFileOfEachMonth()
 		{
 			var v_Settings = new DBSettings { Name = "HMS" };
+			Func<DateTime, string> v_FileName = d => "HMS_" + d.ToString("yyyyMMdd") + ".bak.7z";
 			Directory.CreateDirectory(v_Settings.DataPathDir);
 			var v_Today = DateTime.Now.Date;
 			var v_Kept = new[] { v_Today, v_Today.AddDays(-3), v_Today.AddDays(-9) }.ToList();
@@ -53,16 +54,16 @@ namespace HMSBackup.Tests
 				v_Deleted.AddRange(v_Days.Where(d => d != v_Days[1]));
 				// Created in scrambled order: a later file first.
 				foreach (var v_Day in v_Days)
-					File.WriteAllText(Path.Combine(v_Settings.DataPathDir, "HMS_" + v_Day.ToString("yyyyMMdd") + ".bak.7z"), "");
+					File.WriteAllText(Path.Combine(v_Settings.DataPathDir, v_FileName(v_Day)), "");
 			}
 			foreach (var v_Day in v_Kept.Take(3))
-				File.WriteAllText(Path.Combine(v_Settings.DataPathDir, "HMS_" + v_Day.ToString("yyyyMMdd") + ".bak.7z"), "");
+				File.WriteAllText(Path.Combine(v_Settings.DataPathDir, v_FileName(v_Day)), "");
 
 			PMS_BackupStrainer.m_BackupStrainer(v_Settings);
 
-			Assert.Equal(v_Kept.Select(d => "HMS_" + d.ToString("yyyyMMdd") + ".bak.7z").OrderBy(n => n),
+			Assert.Equal(v_Kept.Select(v_FileName).OrderBy(n => n),
 				Directory.GetFiles(v_Settings.DataPathDir).Select(Path.GetFileName).OrderBy(n => n));
-			Assert.All(v_Deleted, d => Assert.Contains("HMS_" + d.ToString("yyyyMMdd") + ".bak.7z", PMS_Tools.m_GetLog()));
+			Assert.All(v_Deleted, d => Assert.Contains(v_FileName(d), PMS_Tools.m_GetLog()));
 		}
 	}
 }
