@@ -151,7 +151,7 @@ namespace HMSBackup
                             // means 02:30 on the due day.
                             dbSettings.time = TimeSpan.Parse(drow["Time"].ToString());
 
-                            if (drow["IsLogBackup"] != null && drow["IsLogBackup"] != DBNull.Value)
+                            if (dataTable.Columns.Contains("IsLogBackup") && drow["IsLogBackup"] != null && drow["IsLogBackup"] != DBNull.Value)
                                 dbSettings.IsLogBackup = Convert.ToBoolean(drow["IsLogBackup"]);
 
                             // Must run before m_GetLastBackupDate, which lists files in

@@ -43,6 +43,7 @@ namespace HMSBackup
 					// block 7-Zip.
 					var v_Output = v_Process.StandardOutput.ReadToEnd();
 					v_Process.WaitForExit();
+					v_Process.Dispose();
 
 					// Если сжатие прошло успешно
 					if (!File.Exists(v_CompressedFile)) return;

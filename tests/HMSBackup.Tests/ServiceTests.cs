@@ -105,14 +105,14 @@ namespace HMSBackup.Tests
 		/// Writes Settings.xml with one database on the SQL Server stand-in and starts the service
 		/// on it. Its own timer is stopped so that the test alone runs the tick.
 		/// </summary>
-		Service m_StartService(string v_Name, int v_Interval = 1)
+		Service m_StartService(string v_Name, int v_Interval = 1, string v_IsLogBackup = "true")
 		{
 			File.WriteAllText(Path.Combine(v_Dir, "Settings.xml"), new XElement("Settings", new XElement("DataBase",
 				new XElement("Name", v_Name),
 				new XElement("ConnctionString", string.Format("Data Source=127.0.0.1,{0};Initial Catalog={1};User ID=backup;Password=backup;", v_StandIns.SqlPort, v_Name)),
 				new XElement("BackupDaysInterval", v_Interval),
 				new XElement("Time", "00:00"),
-				new XElement("IsLogBackup", "true"),
+				v_IsLogBackup == null ? null : new XElement("IsLogBackup", v_IsLogBackup),
 				new XElement("TimeOut", 30))).ToString());
 			var v_Service = new Service { SettingsFile = v_Dir };
 			((System.Timers.Timer)typeof(HMSBackupService).GetField("v_aTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v_Service)).Stop();
@@ -145,6 +145,15 @@ namespace HMSBackup.Tests
 			Assert.Contains("Последний бэкап HMS " + new DateTime(2024, 3, 10).ToShortDateString(), PMS_Tools.m_GetLog());
 			Assert.Contains("Настройки успешно прочитаны", PMS_Tools.m_GetLog());
 			Assert.False(PMS_Tools.HasError);
+		}
+
+		[Fact]
+		public void m_Start_WithoutIsLogBackupTakesNoLogBackups()
+		{
+			m_StartService("HMS", v_IsLogBackup: null);
+
+			Assert.Contains("Настройки успешно прочитаны", PMS_Tools.m_GetLog());
+			Assert.False(Directory.Exists(Path.Combine(v_Backups, "HMS", "Log")));
 		}
 
 		[Fact]
