@@ -41,7 +41,7 @@ namespace HMSBackup
 
 					// Output is read to the end before WaitForExit so a full output pipe cannot
 					// block 7-Zip.
-					var v_Output = v_Process.StandardOutput.ReadToEnd();
+					v_Process.StandardOutput.ReadToEnd();
 					v_Process.WaitForExit();
 					v_Process.Dispose();
 
