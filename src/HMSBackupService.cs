@@ -43,9 +43,9 @@ namespace HMSBackup
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>
-        /// Путь к файлу настроек. Он должен быть в той же папке, где и службы.
+        /// Папка с файлом настроек. Он должен быть в той же папке, где и службы.
         /// </summary>
-        public string SettingsFile;
+        public string SettingsFolder;
 
         #endregion
 
@@ -65,7 +65,7 @@ namespace HMSBackup
             //Включаем таймер.
             v_aTimer.Enabled = true;
             //Получаем папку, в которой находится служба.
-            SettingsFile = AppDomain.CurrentDomain.BaseDirectory;
+            SettingsFolder = AppDomain.CurrentDomain.BaseDirectory;
             //Поддерживаем таймер "живым" до тех пор, пока работает та функция, которая вызвала вызов этого метода.
             GC.KeepAlive(v_aTimer);
         }
@@ -115,7 +115,7 @@ namespace HMSBackup
                 }
 
                 // Читаем настройки.
-                string path = System.IO.Path.Combine(SettingsFile, FILE_NAME);
+                string path = System.IO.Path.Combine(SettingsFolder, FILE_NAME);
 
                 DataSet dsSettings = new DataSet();
                 // ReadXml turns each repeated element into a row, and every table it creates is

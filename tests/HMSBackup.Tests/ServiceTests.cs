@@ -114,7 +114,7 @@ namespace HMSBackup.Tests
 				new XElement("Time", "00:00"),
 				v_IsLogBackup == null ? null : new XElement("IsLogBackup", v_IsLogBackup),
 				new XElement("TimeOut", 30))).ToString());
-			var v_Service = new Service { SettingsFile = v_Dir };
+			var v_Service = new Service { SettingsFolder = v_Dir };
 			((System.Timers.Timer)typeof(HMSBackupService).GetField("v_aTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(v_Service)).Stop();
 			v_Service.m_Start();
 			return v_Service;
