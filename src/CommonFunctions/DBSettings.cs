@@ -54,9 +54,9 @@ namespace HMSBackup.CommonFunctions
 			{
 				// Read on every access, so a null "BackupFolder" setting throws here rather than
 				// at startup.
-				string DataDir = ConfigurationManager.AppSettings["BackupFolder"];
+				string BackupDir = ConfigurationManager.AppSettings["BackupFolder"];
 				// Gives <BackupFolder>\<Name>\Data, e.g. D:\Backups\Shop\Data.
-				return Path.Combine(DataDir, Name, "Data");
+				return Path.Combine(BackupDir, Name, "Data");
 			}
 		}
 
@@ -67,8 +67,8 @@ namespace HMSBackup.CommonFunctions
 		{
 			get
 			{
-				string DataDir = ConfigurationManager.AppSettings["BackupFolder"];
-				return Path.Combine(DataDir, Name, "Log");
+				string BackupDir = ConfigurationManager.AppSettings["BackupFolder"];
+				return Path.Combine(BackupDir, Name, "Log");
 			}
 		}
 	}
